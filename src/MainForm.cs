@@ -464,7 +464,7 @@ internal class MainForm : Form
             a.Install = rawInstall < 0 ? -1 : Math.Max(0, rawInstall - counterInstall);
             a.Latest = rawLatest < 0 ? -1 : Math.Max(0, rawLatest - counterLatest);
         }
-        exclIns = excI; exclLat = excL; exclPcs = Math.Max(0, C(c, Exclusion.PCS));
+        exclIns = excI; exclLat = excL; exclPcs = Math.Max(0, C(c, Exclusion.PcKey));
         try
         {
             BeginInvoke((MethodInvoker)delegate
