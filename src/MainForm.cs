@@ -12,9 +12,9 @@ using System.Windows.Forms;
 
 internal class MainForm : Form
 {
-    private const string VerUrl = "https://dw-series.example/stats/dw_version.txt";
-    private const string FallbackVerUrl = "https://drive.google.com/file/d/YOUR_FILE_ID/view";
-    private const string Api = "https://countapi.mileshilliard.com/api/v1/get/";
+    private static readonly string VerUrl = Environment.GetEnvironmentVariable("DW_VER_URL") ?? "https://dw-series.example/stats/dw_version.txt";
+    private static readonly string FallbackVerUrl = Environment.GetEnvironmentVariable("DW_VER_FALLBACK_URL") ?? "https://drive.google.com/file/d/YOUR_FILE_ID/view";
+    private static readonly string Api = (Environment.GetEnvironmentVariable("DW_COUNT_API") ?? "https://countapi.mileshilliard.com/api/v1/") + "get/";
     private static readonly string[][] Fallback = new string[][] {
         new string[] { "capture", "1.13.0" },
         new string[] { "hwpdf", "2.4.0" },

@@ -7,8 +7,8 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 static class DwUpdate {
-    const string VerUrl = "https://dwmaker.example/dW-series/stats/dw_version.txt";
-    const string FallbackVerUrl = "https://drive.google.com/file/d/FILE_ID/view";
+    static readonly string VerUrl = Environment.GetEnvironmentVariable("DW_VER_URL") ?? "https://dwmaker.example/dW-series/stats/dw_version.txt";
+    static readonly string FallbackVerUrl = Environment.GetEnvironmentVariable("DW_VER_FALLBACK_URL") ?? "https://drive.google.com/file/d/FILE_ID/view";
     const string Home = "https://dwmaker.example/dW-series/";
     const string Key = "users";
 
@@ -252,7 +252,7 @@ static class AppList {
 static class Exclusion {
     public const string KeyPath = "Software\\dW";
     public const string ValueName = "ExcludeCount";
-    const string HitApi = "https://countapi.mileshilliard.com/api/v1/hit/";
+    static readonly string HitApi = (Environment.GetEnvironmentVariable("DW_COUNT_API") ?? "https://countapi.mileshilliard.com/api/v1/") + "hit/";
     public const string PcKey = "dwmaker_dw_excl_pcs";
 
     static readonly string[] AllRegNames = new string[] { "dW_capture", "dW_hwPDF", "dW_pdf", "dW_trans", "dW_image_edit", "dW_viewer", "dW_zip", "dW_update" };
@@ -384,7 +384,7 @@ static class Exclusion {
 static class Stats {
     const string Base = "https://script.google.com/macros/s/SCRIPT_ID/exec?key=API_KEY";
     // 방문 수·다운로드 클릭 수를 홈피에서 받아온다 (SGAS 의 action=stats)
-    public static readonly string Url = "https://script.google.com/macros/s/SCRIPT_ID/exec?key=API_KEY&action=stats";
+    public static readonly string Url = Environment.GetEnvironmentVariable("DW_STATS_URL") ?? "https://script.google.com/macros/s/SCRIPT_ID/exec?key=API_KEY&action=stats";
     public static readonly string Page = "https://script.google.com/macros/s/SCRIPT_ID/exec?key=API_KEY&view=stats";
 
     public static Dictionary<string, object> Fetch() {

@@ -1,11 +1,16 @@
-// Test harness: runs the program as a user does (Program.Main on a thread of its own) and drives
-// it from the test: clicks, reads controls, and closes message boxes, keeping their text.
-// AppData points at a temporary folder that each test removes when it ends.
+// Test harness: runs the program as a user does, Program.Main on the tests' one UI thread (Mono's
+// WinForms posts to the first thread that made a control), and drives it from the test: clicks,
+// reads controls, and closes message boxes, keeping their text. Its web addresses point at the
+// stand-in in stubs/, run as its own process on a copy of stubs/sample, and AppData at a temporary
+// folder: each test starts from both afresh and removes them, and the registry, when it ends.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -14,23 +19,65 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+public abstract class Isolated : IDisposable {
+    protected Isolated() { App.Reset(); }
+    public void Dispose() {
+        App.StopWeb();
+        Directory.Delete(App.Home, true);
+        if (!App.HadMono && Directory.Exists(App.Mono)) Directory.Delete(App.Mono, true);   // the registry
+    }
+}
+
 sealed class App : IDisposable {
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "dW_users.tests." + Process.GetCurrentProcess().Id);
+    public static readonly int Port;
+    public static readonly string Mono = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono");
+    public static readonly bool HadMono = Directory.Exists(Mono);
+    static Process web;
+    static readonly BlockingCollection<Action> runs = new BlockingCollection<Action>();
     public static string LastTxt { get { return Path.Combine(Home, "config", "dW_users", "last.txt"); } }
+    public static string WebFile(string name) { return Path.Combine(Home, "web", name); }
     static App() {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        Port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        string web = "http://127.0.0.1:" + Port + "/";
+        Environment.SetEnvironmentVariable("DW_VER_URL", web + "dw_version.txt");
+        Environment.SetEnvironmentVariable("DW_VER_FALLBACK_URL", web + "fallback.txt");
+        Environment.SetEnvironmentVariable("DW_COUNT_API", web + "api/v1/");
+        Environment.SetEnvironmentVariable("DW_STATS_URL", web + "stats.json");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+        var ui = new Thread(() => { foreach (Action run in runs.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
     }
+
+    /// <summary>A fresh copy of stubs/sample served by a fresh stand-in, and no AppData files.</summary>
+    public static void Reset() {
+        string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
+        Directory.CreateDirectory(WebFile(""));
+        foreach (string f in Directory.GetFiles(sample)) File.Copy(f, WebFile(Path.GetFileName(f)), true);
+        Serve();
+    }
+
+    /// <summary>(Re)starts the stand-in, with the counts now in the copy of counts.txt.</summary>
+    public static void Serve() {
+        StopWeb();
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Stub.exe");
+        web = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + Port + " \"" + WebFile("") + "\" \"" + WebFile("counts.txt") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        web.StandardOutput.ReadLine();   // it is listening
+    }
+
+    public static void StopWeb() { if (web != null && !web.HasExited) { web.Kill(); web.WaitForExit(); } }
 
     public readonly List<string> Boxes = new List<string>();
     public MainForm Form;
-    readonly Thread thread;
+    readonly ManualResetEvent ended = new ManualResetEvent(false);
 
     public App() {
-        thread = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.IsBackground = true;
-        thread.Start();
+        runs.Add(() => { typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); ended.Set(); });
         for (int i = 0; i < 300 && (Form == null || !Form.IsHandleCreated); i++) {
             Thread.Sleep(100);
             Form = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
@@ -66,8 +113,7 @@ sealed class App : IDisposable {
     }
 
     public void Dispose() {
-        Ui(() => { CloseBoxes(); foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.Close(); return 0; });
-        thread.Join(10000);
-        if (Directory.Exists(Home)) Directory.Delete(Home, true);
+        Ui(() => { CloseBoxes(); Application.ExitThread(); return 0; });
+        if (!ended.WaitOne(10000)) throw new TimeoutException("the program did not end");
     }
 }

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-public class RuleTests {
+public class RuleTests : Isolated {
     [Fact]
     public void Start_OpensMainFormWithItsTabsAndButtons() {
         using (var app = new App()) {
