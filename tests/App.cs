@@ -113,7 +113,9 @@ sealed class App : IDisposable {
     }
 
     public void Dispose() {
-        Ui(() => { CloseBoxes(); Application.ExitThread(); return 0; });
+        Ui(() => { CloseBoxes(); return 0; });
+        Ui(() => 0);   // a closed box's loop ends on the next message, not on the quit meant for the program
+        Ui(() => { Application.ExitThread(); return 0; });
         if (!ended.WaitOne(10000)) throw new TimeoutException("the program did not end");
     }
 }
