@@ -431,7 +431,7 @@ internal class MainForm : Form
             catch (Exception ex) { Program.Log(ex); }
         Dictionary<string, int> c = new Dictionary<string, int>();
         List<string> keys = new List<string>();
-        keys.Add("selberio_dw_excl_pcs");
+        keys.Add(Exclusion.PcKey);
         foreach (AppRow r in rows) keys.AddRange(KeysFor(r));
         FetchAll(keys, c);
         if (cached) fetch.Join(20000);

@@ -253,7 +253,7 @@ static class Exclusion {
     public const string KeyPath = "Software\\dW";
     public const string ValueName = "ExcludeCount";
     static readonly string HitApi = (Environment.GetEnvironmentVariable("DW_COUNT_API") ?? "https://countapi.mileshilliard.com/api/v1/") + "hit/";
-    public const string PcKey = "dwmaker_dw_excl_pcs";
+    public const string PcKey = "selberio_dw_excl_pcs";
 
     static readonly string[] AllRegNames = new string[] { "dW_capture", "dW_hwPDF", "dW_pdf", "dW_trans", "dW_image_edit", "dW_viewer", "dW_zip", "dW_update" };
 
@@ -355,7 +355,7 @@ static class Exclusion {
                 // A registry error skips only this name, and the remaining names are still sent.
                 continue;
             }
-            string prefix = "dwmaker_" + name.ToLowerInvariant() + "_";
+            string prefix = "selberio_" + name.ToLowerInvariant() + "_";
             if (install != null) SendOnce(name + "|" + install, prefix + install + "_excl");
             if (ver != null) SendOnce(name + "|" + ver, prefix + ver + "_excl");
         }

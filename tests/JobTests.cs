@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 public class JobTests : Isolated {
@@ -61,6 +62,31 @@ public class JobTests : Isolated {
             Assert.DoesNotContain("zip", box);
         }
         Assert.Contains("trans|2.0.0|40|4", File.ReadAllLines(App.LastTxt));
+    }
+
+    [Fact]
+    public void ExcludeThisPc_SendsEachMarkOnce_AndTheTableSubtractsIt() {
+        bool hadDw = Registry.CurrentUser.OpenSubKey(@"Software\dW") != null, hadCapture = Registry.CurrentUser.OpenSubKey(@"Software\dW_capture") != null;
+        try {
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\dW_capture")) { k.SetValue("CountInstall", "1"); k.SetValue("CountVer", "1.13.0"); }
+            using (var app = new App()) {
+                app.Queried();
+                app.Click("이 PC 집계 제외");
+                app.Queried();
+                Assert.Equal("capture 117 78 v1.13.0", Row(app, "capture"));
+                Assert.Equal("제외 PC 1대 (설치 -3 · 최신 -2 반영) · 이 PC 제외 중", app.Ui(() => app.Get<Label>("lblExcl").Text));
+                app.Click("새로고침");
+                app.Queried();
+                Assert.Equal("capture 117 78 v1.13.0", Row(app, "capture"));   // nothing sent twice
+                app.Click("이 PC 집계 제외");
+                app.Queried();
+                Assert.Equal("이 PC 집계 제외: OFF", app.Ui(() => app.Get<Button>("btnExcl").Text));
+                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\dW").GetValue("ExcludeCount"));
+            }
+        } finally {
+            if (!hadDw) Registry.CurrentUser.DeleteSubKeyTree(@"Software\dW", false);
+            if (!hadCapture) Registry.CurrentUser.DeleteSubKeyTree(@"Software\dW_capture", false);
+        }
     }
 
     [Fact]
