@@ -113,8 +113,10 @@ sealed class App : IDisposable {
     }
 
     public void Dispose() {
-        Ui(() => { CloseBoxes(); return 0; });
-        Ui(() => 0);   // a closed box's loop ends on the next message, not on the quit meant for the program
+        // Boxes are closed until two rounds find none: a closed box's loop ends on the next message,
+        // and the quit meant for the program would be lost in it.
+        for (int quiet = 0; quiet < 2; Thread.Sleep(100))
+            quiet = Ui(() => { int n = Boxes.Count; CloseBoxes(); return Boxes.Count > n; }) ? 0 : quiet + 1;
         Ui(() => { Application.ExitThread(); return 0; });
         if (!ended.WaitOne(10000)) throw new TimeoutException("the program did not end");
     }

@@ -57,13 +57,19 @@ public class RuleTests : Isolated {
     }
 
     [Fact]
-    public void Log_AppendsTheErrorToErrorLog() {
-        using (new App()) {
-            Program.Log(new InvalidOperationException("first"));
-            Program.Log(new InvalidOperationException("second"));
-            string text = File.ReadAllText(Path.Combine(App.Home, "data", "dW_users", "error.log"));
-            Assert.Contains("InvalidOperationException: first", text);
-            Assert.Contains("InvalidOperationException: second", text);
+    public void UnhandledError_IsLoggedToErrorLogAndShownInABox() {
+        using (var app = new App()) {
+            app.Ui(() => {   // a paint handler fails once, as any event handler of the form can
+                Label l = app.Get<Label>("lblStat");
+                PaintEventHandler fail = null;
+                fail = (s, e) => { l.Paint -= fail; throw new InvalidOperationException("boom"); };
+                l.Paint += fail;
+                l.Invalidate();
+                return 0;
+            });
+            app.Wait(() => app.Boxes.Count > 0);
+            Assert.Contains("오류 [제작자 한결]|boom", app.Boxes);
+            Assert.Contains("InvalidOperationException: boom", File.ReadAllText(Path.Combine(App.Home, "data", "dW_users", "error.log")));
         }
     }
 }
