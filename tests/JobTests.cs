@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -102,15 +103,15 @@ public class JobTests : Isolated {
     [Fact]
     public void UpdateCheck_SaysNewerUpToDateOrCouldNotRead_TryingTheFallback() {
         using (var app = new App()) {
-            foreach (string said in new[] { "새 버전 v1.4.6 이 있습니다. (현재 v1.4.5)", "최신 버전입니다. (v1.4.5)", "새 버전 v1.4.7 이 있습니다.", "버전 정보를 가져오지 못했습니다.\r\n(" }) {
-                app.Click("업데이트 확인");
-                app.Wait(() => app.Boxes.Count == 1);
-                Assert.Contains(said, app.Boxes[0]);
-                app.Boxes.Clear();
-                if (said.StartsWith("새 버전 v1.4.6")) File.WriteAllText(App.WebFile("dw_version.txt"), "dW_version capture=1.13.0 users=1.4.5");
-                else if (said.StartsWith("최신")) { File.WriteAllText(App.WebFile("dw_version.txt"), "dW_version capture=1.13.0"); File.WriteAllText(App.WebFile("fallback.txt"), "dW_version users=1.4.7"); }
-                else File.Delete(App.WebFile("fallback.txt"));
-            }
+            Func<string> check = () => { app.Boxes.Clear(); app.Click("업데이트 확인"); app.Wait(() => app.Boxes.Count == 1); return app.Boxes[0]; };
+            Assert.Contains("새 버전 v1.4.6 이 있습니다. (현재 v1.4.5)", check());
+            File.WriteAllText(App.WebFile("dw_version.txt"), "dW_version capture=1.13.0 users=1.4.5");
+            Assert.Contains("최신 버전입니다. (v1.4.5)", check());
+            File.WriteAllText(App.WebFile("dw_version.txt"), "dW_version capture=1.13.0");   // no users=: the fallback is read
+            File.WriteAllText(App.WebFile("fallback.txt"), "dW_version users=1.4.7");
+            Assert.Contains("새 버전 v1.4.7 이 있습니다.", check());
+            File.Delete(App.WebFile("fallback.txt"));
+            Assert.Contains("버전 정보를 가져오지 못했습니다.\r\n(", check());
         }
     }
 
