@@ -25,6 +25,7 @@ internal class MainForm : Form
     };
     private ListView lv;
     private Button btnRef, btnInfo, btnExcl;
+    private Font exclFont;
     private Label lblStat, lblExcl;
     private TabControl tc;
     private ListView lvStat;
@@ -234,7 +235,9 @@ internal class MainForm : Form
     {
         bool on = Exclusion.On();
         btnExcl.Text = "이 PC 집계 제외: " + (on ? "ON" : "OFF");
-        btnExcl.Font = new Font(Font, on ? FontStyle.Bold : FontStyle.Regular);
+        Font old = exclFont;
+        btnExcl.Font = exclFont = new Font(Font, on ? FontStyle.Bold : FontStyle.Regular);
+        if (old != null) old.Dispose();
         btnExcl.ForeColor = on ? Color.FromArgb(0, 120, 60) : SystemColors.ControlText;
         if (!on) lblExcl.Text = "켜면 이 PC 는 집계에서 빠지고, 이미 센 수는 모든 PC 의 표에서 빠집니다.";
     }
