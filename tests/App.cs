@@ -42,11 +42,11 @@ sealed class App : IDisposable {
         l.Start();
         Port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
-        string web = "http://127.0.0.1:" + Port + "/";
-        Environment.SetEnvironmentVariable("DW_VER_URL", web + "dw_version.txt");
-        Environment.SetEnvironmentVariable("DW_VER_FALLBACK_URL", web + "fallback.txt");
-        Environment.SetEnvironmentVariable("DW_COUNT_API", web + "api/v1/");
-        Environment.SetEnvironmentVariable("DW_STATS_URL", web + "stats.json");
+        string root = "http://127.0.0.1:" + Port + "/";
+        Environment.SetEnvironmentVariable("DW_VER_URL", root + "dw_version.txt");
+        Environment.SetEnvironmentVariable("DW_VER_FALLBACK_URL", root + "fallback.txt");
+        Environment.SetEnvironmentVariable("DW_COUNT_API", root + "api/v1/");
+        Environment.SetEnvironmentVariable("DW_STATS_URL", root + "stats.json");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
         var ui = new Thread(() => { foreach (Action run in runs.GetConsumingEnumerable()) run(); }) { IsBackground = true };
