@@ -37,7 +37,7 @@ internal class MainForm : Form
 
     public MainForm()
     {
-        Text = AppInfo.Title("dW_users v1.4.5 - 설치 수");
+        Text = AppInfo.Title("dW_users v" + AppInfo.Version + " - 설치 수");
         try { Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("app.ico")); } catch { }
         Font = new Font("맑은 고딕", 10f);
         ClientSize = new Size(UiScale.S(700), UiScale.S(392));
@@ -97,7 +97,7 @@ internal class MainForm : Form
 
     private void ShowAbout()
     {
-        string text = "dW_users v1.4.5\r\n\r\n[갱신 내역]\r\n" + string.Join("\r\n", AppInfo.History) + "\r\n\r\n제작자 norvatro";
+        string text = "dW_users v" + AppInfo.Version + "\r\n\r\n[갱신 내역]\r\n" + string.Join("\r\n", AppInfo.History) + "\r\n\r\n제작자 norvatro";
         MessageBox.Show(this, text, AppInfo.Title("버전정보"), MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
@@ -265,7 +265,7 @@ internal class MainForm : Form
     {
         HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
         r.Timeout = 8000; r.ReadWriteTimeout = 8000;
-        r.UserAgent = "Mozilla/5.0 dW_users/1.4.5";
+        r.UserAgent = "Mozilla/5.0 dW_users/" + AppInfo.Version;
         using (WebResponse s = r.GetResponse())
         using (StreamReader rd = new StreamReader(s.GetResponseStream(), Encoding.UTF8)) return rd.ReadToEnd();
     }

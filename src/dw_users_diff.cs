@@ -27,7 +27,7 @@ static class DwUpdate {
     static string FetchFrom(string url) {
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
         req.Timeout = 15000;
-        req.UserAgent = "Mozilla/5.0 dW_users/1.4.5";
+        req.UserAgent = "Mozilla/5.0 dW_users/" + AppInfo.Version;
         string text;
         using (WebResponse resp = req.GetResponse())
         using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8)) {
@@ -368,7 +368,7 @@ static class Exclusion {
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(HitApi + key);
                 req.Timeout = 15000;
                 req.ReadWriteTimeout = 15000;
-                req.UserAgent = "Mozilla/5.0 dW_users/1.4.5";
+                req.UserAgent = "Mozilla/5.0 dW_users/" + AppInfo.Version;
                 using (WebResponse resp = req.GetResponse())
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8)) {
                     // The mark is stored only after a reply containing "value", so a failed hit is
@@ -391,7 +391,7 @@ static class Stats {
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Url);
         req.Timeout = 15000;
         req.ReadWriteTimeout = 15000;
-        req.UserAgent = "Mozilla/5.0 dW_users/1.4.5";
+        req.UserAgent = "Mozilla/5.0 dW_users/" + AppInfo.Version;
         using (WebResponse resp = req.GetResponse())
         using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8)) {
             Dictionary<string, object> d = Json.Parse(sr.ReadToEnd()) as Dictionary<string, object>;
