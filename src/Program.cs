@@ -35,7 +35,7 @@ static class Program {
             };
             Application.ThreadException += (s, e) => { Log(e.Exception); MessageBox.Show(e.Exception.Message, AppInfo.Title("오류")); };
             // UI 배율 전역 초기화 (디자이너 레이아웃을 OS 배율(DPI)에 맞춰 스케일)
-            using (var gq = Graphics.FromHwnd(IntPtr.Zero)) UiScale.F = gq.DpiX / 96.0f;
+            using (var g = Graphics.FromHwnd(IntPtr.Zero)) UiScale.F = g.DpiX / 96.0f;
             DwUpdate.Start();   // 자동 업데이트 시작
             Application.Run(new MainForm());
         } catch (Exception ex) { Log(ex); MessageBox.Show("오류: " + ex.Message, AppInfo.Title("dW_users")); }

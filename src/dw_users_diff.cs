@@ -185,7 +185,7 @@ static class UiScale {
     /// The value is scaled and rounded to the nearest pixel, e.g. F = 1.25 turns S(12) into 15.
     /// </summary>
     public static int S(int v) {
-        return (int)Math.Round((double)(v * F));
+        return (int)Math.Round(v * F);
     }
 }
 
