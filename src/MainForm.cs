@@ -49,7 +49,7 @@ internal class MainForm : Form
         Panel pn = new Panel(); pn.Dock = DockStyle.Bottom; pn.Height = UiScale.S(104);
         lblStat = new Label(); lblStat.AutoSize = false; lblStat.SetBounds(UiScale.S(8), UiScale.S(4), UiScale.S(680), UiScale.S(28)); lblStat.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right; lblStat.ForeColor = Color.DimGray;
         lblStat.Text = "설치(누적) = 처음 실행한 PC 수 / 최신 버전 사용 = 최신 버전을 한 번이라도 실행한 PC 수";
-        btnRef = new Button(); btnRef.Text = "새로고침 (F5)"; btnRef.SetBounds(UiScale.S(8), UiScale.S(34), UiScale.S(130), UiScale.S(30)); btnRef.Click += delegate { Refresh2(); };
+        btnRef = new Button(); btnRef.Text = "새로고침 (F5)"; btnRef.SetBounds(UiScale.S(8), UiScale.S(34), UiScale.S(130), UiScale.S(30)); btnRef.Click += delegate { RefreshCounts(); };
         btnInfo = new Button(); btnInfo.Text = "버전정보"; btnInfo.SetBounds(UiScale.S(146), UiScale.S(34), UiScale.S(100), UiScale.S(30));
         btnInfo.Click += delegate { ShowAbout(); };
         Button btnUp = new Button(); btnUp.Text = "업데이트 확인"; btnUp.SetBounds(UiScale.S(254), UiScale.S(34), UiScale.S(120), UiScale.S(30));
@@ -91,8 +91,8 @@ internal class MainForm : Form
         tc.SelectedIndexChanged += delegate { if (tc.SelectedIndex == 1 && !statsLoaded) LoadStats(); };
         Controls.Add(tc);
         KeyPreview = true;
-        KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.F5) { if (tc.SelectedIndex == 1) LoadStats(); else Refresh2(); } };
-        Shown += delegate { ShowLast(); Refresh2(); };
+        KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.F5) { if (tc.SelectedIndex == 1) LoadStats(); else RefreshCounts(); } };
+        Shown += delegate { ShowLast(); RefreshCounts(); };
     }
 
     private void ShowAbout()
@@ -248,10 +248,10 @@ internal class MainForm : Form
         try { Exclusion.Set(v); }
         catch (Exception ex) { MessageBox.Show(this, "레지스트리에 기록하지 못했습니다.\r\n(" + ex.Message + ")", AppInfo.Title("이 PC 집계 제외"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         UpdateExclUi();
-        Refresh2();
+        RefreshCounts();
     }
 
-    private void Refresh2()
+    private void RefreshCounts()
     {
         if (busy) return;
         busy = true;
